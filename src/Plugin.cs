@@ -21,6 +21,12 @@ public class DoubleBedPlugin : BaseUnityPlugin
         Install(Config, Logger, Path.GetDirectoryName(Info.Location));
     }
 
+    // The engine calls this when the loader destroys the plugin's object.
+    void OnDestroy()
+    {
+        Uninstall();
+    }
+
     public static void Install(ConfigFile config, ManualLogSource logger, string pluginDirectory)
     {
         Log = logger;
