@@ -7,6 +7,8 @@ using BepInEx;
 using UnityEngine;
 
 string here = AppContext.BaseDirectory;
+PlayerProfile astrid = new(101, "Astrid"), bjorn = new(202, "Bjorn");
+new Game(astrid);
 new GameObject("_ZNetScene").AddComponent<ZNetScene>();
 var loader = new Chainloader(Path.Combine(here, "plugins"), Path.Combine(here, "config"));
 
@@ -27,4 +29,17 @@ foreach (GameObject piece in new[] { dragon, single })
 		Console.WriteLine($"  collider {box.name}{(box.isTrigger ? " (trigger)" : "")}: local x {centre.x - box.size.x / 2:F2} to {centre.x + box.size.x / 2:F2}");
 	}
 }
+// Two players at one machine take turns: each claims one side, then Bjorn lies down in his.
+Bed side1 = dragon.GetComponent<Bed>(), side2 = dragon.transform.Find("DoubleBed_side2").GetComponent<Bed>();
+Player astridPlayer = Player.Create("Astrid"), bjornPlayer = Player.Create("Bjorn");
+side1.Interact(astridPlayer, false, false);
+Game.instance.SetPlayerProfile(bjorn);
+side2.Interact(bjornPlayer, false, false);
+side2.Interact(bjornPlayer, false, false);
+Engine.Frame();
+Console.WriteLine($"side 1 owned by {side1.GetOwnerName()}, side 2 owned by {side2.GetOwnerName()}");
+Console.WriteLine($"Bjorn in bed: {bjornPlayer.InBed()}, at {bjornPlayer.transform.position} (side 2's point {side2.m_spawnPoint.position})");
+Console.WriteLine($"hover text of side 2 for Bjorn:\n{side2.GetHoverText()}");
+Console.WriteLine($"hover text of side 1 for Bjorn:\n{side1.GetHoverText()}");
+
 loader.Unload();

@@ -86,7 +86,7 @@ public class Player : Humanoid
 	/// <summary>Makes a player with its visual, bones and gear, standing at the origin.</summary>
 	public static Player Create(string name)
 	{
-		var go = new GameObject("Player");
+		var go = new GameObject(name);
 		go.SetActive(false);
 		var player = go.AddComponent<Player>();
 		player.m_playerName = name;
