@@ -42,4 +42,28 @@ Console.WriteLine($"Bjorn in bed: {bjornPlayer.InBed()}, at {bjornPlayer.transfo
 Console.WriteLine($"hover text of side 2 for Bjorn:\n{side2.GetHoverText()}");
 Console.WriteLine($"hover text of side 1 for Bjorn:\n{side1.GetHoverText()}");
 
+// Bjorn sleeps a few seconds under the camera's eye, then gets up.
+var camera = new GameObject("camera").AddComponent<GameCamera>();
+camera.transform.position = dragon.transform.position + new Vector3(3, 2, 3);
+void Look(string when)
+{
+	var wear = dragon.GetComponent<WearNTear>();
+	Mesh shown = wear.m_new.GetComponent<MeshFilter>().sharedMesh;
+	Console.WriteLine($"{when}: the bed's new look shows '{shown.name}', {shown.triangles.Length / 3} triangles");
+	foreach (string name in new[] { "DoubleBed_blanket1", "DoubleBed_blanket2" })
+	{
+		Transform blanket = dragon.transform.Find(name);
+		if (blanket == null || !blanket.gameObject.activeSelf) { Console.WriteLine($"  {name}: in the bed"); continue; }
+		Vector3[] v = blanket.GetComponent<MeshFilter>().sharedMesh.vertices;
+		float top = v.Max(p => p.y), foot = v.Max(p => p.z), head = v.Min(p => p.z);
+		Console.WriteLine($"  {name}: out, from z {head:F2} to {foot:F2}, up to {top:F2} high (the fur lay at 0.47)");
+	}
+}
+Look("before sleeping");
+for (int i = 0; i < 150; i++) Engine.Frame();
+Look("after 5 s asleep");
+bjornPlayer.AttachStop();
+for (int i = 0; i < 60; i++) Engine.Frame();
+Look("2 s after getting up");
+
 loader.Unload();

@@ -102,11 +102,14 @@ namespace UnityEngine
 		public Material sharedMaterial;
 		public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
 		public bool receiveShadows = true;
+		/// <summary>Kept from being drawn while enabled, as the game hides a renderer.</summary>
+		public bool forceRenderingOff;
 
 		internal virtual Mesh DrawnMesh => TryGetComponent(out MeshFilter filter) ? filter.sharedMesh : null;
 
-		/// <summary>Enabled on an active object; the stand-in has no view to fall out of.</summary>
-		public bool isVisible => enabled && gameObject.activeInHierarchy;
+		/// <summary>Drawn: enabled, not kept from drawing, on an active object; the stand-in has no
+		/// view to fall out of.</summary>
+		public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
 
 		public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
 

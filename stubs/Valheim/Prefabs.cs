@@ -26,6 +26,90 @@ public static class Prefabs
 	/// <summary>Builds the prefabs under the holder, where they are never woken.</summary>
 	public static List<GameObject> Make(Transform holder) => new() { DragonBed(holder), SingleBed(holder) };
 
+	static Mesh Made(string name, List<Vector3> vertices, List<Vector2> uv, List<int> triangles)
+	{
+		var mesh = new Mesh { name = name, vertices = vertices.ToArray(), uv = uv.ToArray() };
+		mesh.triangles = triangles.ToArray();
+		return mesh;
+	}
+
+	/// <summary>Adds a box as eight corners and twelve triangles facing out.</summary>
+	static void AddBox(List<Vector3> vertices, List<Vector2> uv, List<int> triangles, Vector3 min, Vector3 max)
+	{
+		int at = vertices.Count;
+		for (int i = 0; i < 8; i++)
+		{
+			vertices.Add(new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z));
+			uv.Add(new Vector2(i & 1, (i >> 1) & 1));
+		}
+		int[] faces = { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3 };
+		foreach (int f in faces) triangles.Add(at + f);
+	}
+
+	static Mesh BoxMesh(string name, Vector3 min, Vector3 max)
+	{
+		List<Vector3> v = new();
+		List<Vector2> uv = new();
+		List<int> t = new();
+		AddBox(v, uv, t, min, max);
+		return Made(name, v, uv, t);
+	}
+
+	// Across a fur on side 2, from the inner edge over the mattress and down the bed's side.
+	static readonly Vector2[] s_furProfile = { new(0.25f, 0.47f), new(0.45f, 0.47f), new(0.65f, 0.47f), new(0.85f, 0.47f),
+		new(1.05f, 0.47f), new(1.12f, 0.33f), new(1.12f, 0.1f) };
+	static readonly float[] s_furRows = { -0.3f, 0.1f, 0.5f, 0.9f, 1.4f };
+
+	/// <summary>A fur lying over one side and draped over its edge, its uv laid out flat (across by
+	/// arc length, along by z); side 1's is side 2's mirrored, with the same uv.</summary>
+	static void AddFur(List<Vector3> vertices, List<Vector2> uv, List<int> triangles, float mirror)
+	{
+		int at = vertices.Count, across = s_furProfile.Length;
+		var arc = new float[across];
+		for (int i = 1; i < across; i++) arc[i] = arc[i - 1] + (s_furProfile[i] - s_furProfile[i - 1]).magnitude;
+		foreach (float z in s_furRows)
+			for (int i = 0; i < across; i++)
+			{
+				vertices.Add(new Vector3(s_furProfile[i].x * mirror, s_furProfile[i].y, z));
+				uv.Add(new Vector2(arc[i] / arc[across - 1], (z - s_furRows[0]) / (s_furRows[^1] - s_furRows[0])));
+			}
+		for (int j = 0; j + 1 < s_furRows.Length; j++)
+			for (int i = 0; i + 1 < across; i++)
+			{
+				int a = at + j * across + i, b = a + 1, c = a + across, d = c + 1;
+				// Wound to face up on side 2; mirroring turns the winding, so side 1 swaps it back.
+				if (mirror > 0) triangles.AddRange(new[] { a, c, b, b, c, d });
+				else triangles.AddRange(new[] { a, b, c, b, d, c });
+			}
+	}
+
+	/// <summary>The dragon bed's look: the frame with its mattress (ground), a headboard, two
+	/// pillows, and a fur on each side.</summary>
+	static Mesh DragonBedMesh()
+	{
+		List<Vector3> v = new();
+		List<Vector2> uv = new();
+		List<int> t = new();
+		AddBox(v, uv, t, new Vector3(-1.1f, 0, -1.1f), new Vector3(1.1f, 0.45f, 1.5f));
+		AddBox(v, uv, t, new Vector3(-1.1f, 0, -1.25f), new Vector3(1.1f, 1.2f, -1.12f));
+		AddBox(v, uv, t, new Vector3(-0.95f, 0.46f, -1f), new Vector3(-0.15f, 0.62f, -0.6f));
+		AddBox(v, uv, t, new Vector3(0.15f, 0.46f, -1f), new Vector3(0.95f, 0.62f, -0.6f));
+		AddFur(v, uv, t, -1);
+		AddFur(v, uv, t, 1);
+		return Made("bed02", v, uv, t);
+	}
+
+	/// <summary>Gives each look a filter and renderer in the bed's own space; broken shows a bare frame.</summary>
+	static void Looks(WearNTear wear, Mesh mesh)
+	{
+		var material = new Material { name = "bed" };
+		foreach (GameObject look in new[] { wear.m_new, wear.m_worn, wear.m_broken })
+		{
+			look.AddComponent<MeshFilter>().sharedMesh = look == wear.m_broken ? BoxMesh("bed_broken", new Vector3(-1, 0, -1), new Vector3(1, 0.3f, 1.4f)) : mesh;
+			look.AddComponent<MeshRenderer>().sharedMaterial = material;
+		}
+	}
+
 	static GameObject Piece(Transform holder, string name, out Bed bed)
 	{
 		GameObject root = Child(holder, name, Vector3.zero);
@@ -46,6 +130,7 @@ public static class Prefabs
 	static GameObject DragonBed(Transform holder)
 	{
 		GameObject root = Piece(holder, "piece_bed02", out _);
+		Looks(root.GetComponent<WearNTear>(), DragonBedMesh());
 		Box(root, new Vector3(0, 0.25f, 0.15f), new Vector3(2.2f, 0.5f, 2.7f));
 		Box(Child(root.transform, "headboard", new Vector3(0, 0.6f, -1.15f)), Vector3.zero, new Vector3(2.2f, 1.2f, 0.1f));
 		Box(Child(root.transform, "post", new Vector3(-1.05f, 0.4f, 1.45f)), Vector3.zero, new Vector3(0.1f, 0.8f, 0.1f));
@@ -56,6 +141,7 @@ public static class Prefabs
 	static GameObject SingleBed(Transform holder)
 	{
 		GameObject root = Piece(holder, "bed", out _);
+		Looks(root.GetComponent<WearNTear>(), BoxMesh("bed", new Vector3(-0.5f, 0, -1f), new Vector3(0.5f, 0.45f, 1.2f)));
 		Box(root, new Vector3(0, 0.25f, 0.1f), new Vector3(1f, 0.5f, 2.2f));
 		return root;
 	}
@@ -88,10 +174,46 @@ public static class Prefabs
 			bones[name] = bone;
 		}
 		var equipment = visual.AddComponent<VisEquipment>();
-		equipment.m_hairItemInstance = Child(bones["Head"], "hair", new Vector3(0, 0.12f, 0));
-		equipment.m_beardItemInstance = Child(bones["Head"], "beard", new Vector3(0, -0.05f, 0.1f));
-		equipment.m_helmetItemInstance = Child(bones["Head"], "helmet", new Vector3(0, 0.15f, 0));
+		equipment.m_hairItemInstance = Worn(bones["Head"], "hair", new Vector3(0, 0.12f, 0), 0.1f);
+		equipment.m_beardItemInstance = Worn(bones["Head"], "beard", new Vector3(0, -0.05f, 0.1f), 0.06f);
+		equipment.m_helmetItemInstance = Worn(bones["Head"], "helmet", new Vector3(0, 0.15f, 0), 0.14f);
+		Worn(bones["Spine1"], "gear", new Vector3(0, 0, 0.12f), 0.15f);
+		SkinnedBody(Child(visual.transform, "body", Vector3.zero), bones);
 		return visual;
+	}
+
+	/// <summary>A plain piece of gear on a bone: a box of the given half size.</summary>
+	static GameObject Worn(Transform bone, string name, Vector3 at, float half)
+	{
+		GameObject go = Child(bone, name, at);
+		go.AddComponent<MeshFilter>().sharedMesh = BoxMesh(name, -Vector3.one * half, Vector3.one * half);
+		go.AddComponent<MeshRenderer>();
+		return go;
+	}
+
+	/// <summary>The body's skin: a box around each bone from its parent, moving with the parent.</summary>
+	static void SkinnedBody(GameObject body, Dictionary<string, Transform> bones)
+	{
+		List<Vector3> v = new();
+		List<Vector2> uv = new();
+		List<int> t = new();
+		var weights = new List<BoneWeight>();
+		var order = new List<Transform>(bones.Values);
+		foreach (var (name, parent, at) in s_bones)
+		{
+			if (parent == null) continue;
+			float r = name.Contains("Arm") || name.Contains("Hand") ? 0.05f : name.Contains("Leg") || name.Contains("Foot") || name.Contains("Toe") ? 0.07f : 0.13f;
+			Vector3 from = bones[parent].position, to = bones[name].position;
+			AddBox(v, uv, t, Vector3.Min(from, to) - Vector3.one * r, Vector3.Max(from, to) + Vector3.one * r);
+			while (weights.Count < v.Count) weights.Add(new BoneWeight { boneIndex0 = order.IndexOf(bones[parent]), weight0 = 1 });
+		}
+		Mesh mesh = Made("body", v, uv, t);
+		mesh.boneWeights = weights.ToArray();
+		mesh.bindposes = order.ConvertAll(b => b.worldToLocalMatrix * body.transform.localToWorldMatrix).ToArray();
+		var skin = body.AddComponent<SkinnedMeshRenderer>();
+		skin.sharedMesh = mesh;
+		skin.bones = order.ToArray();
+		skin.rootBone = bones["Hips"];
 	}
 
 	/// <summary>Lying, the body is on its back along the player's z, hips at the player's origin,
