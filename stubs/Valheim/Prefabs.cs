@@ -191,7 +191,8 @@ public static class Prefabs
 		return go;
 	}
 
-	/// <summary>The body's skin: a box around each bone from its parent, moving with the parent.</summary>
+	/// <summary>The body's skin: a tube around each bone from its parent, a ring of eight every 5 cm,
+	/// moving with the parent.</summary>
 	static void SkinnedBody(GameObject body, Dictionary<string, Transform> bones)
 	{
 		List<Vector3> v = new();
@@ -199,13 +200,27 @@ public static class Prefabs
 		List<int> t = new();
 		var weights = new List<BoneWeight>();
 		var order = new List<Transform>(bones.Values);
-		foreach (var (name, parent, at) in s_bones)
+		foreach (var (name, parent, _) in s_bones)
 		{
 			if (parent == null) continue;
 			float r = name.Contains("Arm") || name.Contains("Hand") ? 0.05f : name.Contains("Leg") || name.Contains("Foot") || name.Contains("Toe") ? 0.07f : 0.13f;
-			Vector3 from = bones[parent].position, to = bones[name].position;
-			AddBox(v, uv, t, Vector3.Min(from, to) - Vector3.one * r, Vector3.Max(from, to) + Vector3.one * r);
-			while (weights.Count < v.Count) weights.Add(new BoneWeight { boneIndex0 = order.IndexOf(bones[parent]), weight0 = 1 });
+			Vector3 from = bones[parent].position, to = bones[name].position, axis = (to - from).normalized;
+			Vector3 u = Vector3.Cross(axis, Mathf.Abs(axis.y) < 0.9f ? Vector3.up : Vector3.right).normalized, w = Vector3.Cross(axis, u);
+			int rings = Mathf.CeilToInt(Vector3.Distance(from, to) / 0.05f) + 1, at = v.Count;
+			for (int k = 0; k < rings; k++)
+				for (int a = 0; a < 8; a++)
+				{
+					float angle = a * Mathf.PI / 4;
+					v.Add(Vector3.Lerp(from, to, k / (rings - 1f)) + (u * Mathf.Cos(angle) + w * Mathf.Sin(angle)) * r);
+					uv.Add(new Vector2(a / 8f, k / (rings - 1f)));
+					weights.Add(new BoneWeight { boneIndex0 = order.IndexOf(bones[parent]), weight0 = 1 });
+				}
+			for (int k = 0; k + 1 < rings; k++)
+				for (int a = 0; a < 8; a++)
+				{
+					int p = at + k * 8 + a, q = at + k * 8 + (a + 1) % 8;
+					t.AddRange(new[] { p, q, p + 8, q, q + 8, p + 8 });
+				}
 		}
 		Mesh mesh = Made("body", v, uv, t);
 		mesh.boneWeights = weights.ToArray();
