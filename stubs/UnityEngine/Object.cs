@@ -31,8 +31,6 @@ public class Object
 
 	public override int GetHashCode() => base.GetHashCode();
 
-	public override string ToString() => name;
-
 	/// <summary>Destroys at the end of the current frame.</summary>
 	public static void Destroy(Object obj)
 	{
@@ -251,10 +249,6 @@ public sealed class Transform : Component
 
 	public Transform parent => m_parent;
 
-	public int childCount => m_children.Count;
-
-	public Transform GetChild(int index) => m_children[index];
-
 	public void SetParent(Transform parent, bool worldPositionStays)
 	{
 		Vector3 position = this.position;
@@ -279,10 +273,6 @@ public sealed class Transform : Component
 	}
 
 	public Vector3 right => rotation * Vector3.right;
-
-	public Vector3 up => rotation * Vector3.up;
-
-	public Vector3 forward => rotation * Vector3.forward;
 
 	public Matrix4x4 localToWorldMatrix
 	{

@@ -5,7 +5,6 @@ public class PhysicsMaterial : Object { }
 
 public class Collider : Component
 {
-	public bool enabled = true;
 	public bool isTrigger;
 	public PhysicsMaterial sharedMaterial;
 }

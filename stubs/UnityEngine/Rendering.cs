@@ -48,8 +48,6 @@ namespace UnityEngine
 			set => SetTriangles(value, 0, true);
 		}
 
-		public int[] GetTriangles(int submesh) => Read(m_subMeshes[submesh]);
-
 		public void SetTriangles(int[] indices, int submesh, bool calculateBounds = true)
 		{
 			if (!isReadable) return;

@@ -102,8 +102,6 @@ public class ZRpc
 
 	public ZRpc(ISocket socket) => m_socket = socket;
 
-	public ISocket GetSocket() => m_socket;
-
 	public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = _ => f(this);
 
 	public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = p => f(this, Read<T>(p));
