@@ -110,12 +110,12 @@ public static class Prefabs
 		}
 	}
 
-	static GameObject Piece(Transform holder, string name, out Bed bed)
+	static GameObject Piece(Transform holder, string name)
 	{
 		GameObject root = Child(holder, name, Vector3.zero);
 		root.AddComponent<ZNetView>();
 		var wear = root.AddComponent<WearNTear>();
-		bed = root.AddComponent<Bed>();
+		var bed = root.AddComponent<Bed>();
 		bed.m_spawnPoint = Child(root.transform, "spawnpoint", new Vector3(0, 0.5f, 0)).transform;
 		wear.m_new = Child(root.transform, "new", Vector3.zero);
 		wear.m_worn = Child(root.transform, "worn", Vector3.zero);
@@ -129,7 +129,7 @@ public static class Prefabs
 	/// on side 1, and a trigger covers the whole bed.</summary>
 	static GameObject DragonBed(Transform holder)
 	{
-		GameObject root = Piece(holder, "piece_bed02", out _);
+		GameObject root = Piece(holder, "piece_bed02");
 		Looks(root.GetComponent<WearNTear>(), DragonBedMesh());
 		Box(root, new Vector3(0, 0.25f, 0.15f), new Vector3(2.2f, 0.5f, 2.7f));
 		Box(Child(root.transform, "headboard", new Vector3(0, 0.6f, -1.15f)), Vector3.zero, new Vector3(2.2f, 1.2f, 0.1f));
@@ -140,7 +140,7 @@ public static class Prefabs
 
 	static GameObject SingleBed(Transform holder)
 	{
-		GameObject root = Piece(holder, "bed", out _);
+		GameObject root = Piece(holder, "bed");
 		Looks(root.GetComponent<WearNTear>(), BoxMesh("bed", new Vector3(-0.5f, 0, -1f), new Vector3(0.5f, 0.45f, 1.2f)));
 		Box(root, new Vector3(0, 0.25f, 0.1f), new Vector3(1f, 0.5f, 2.2f));
 		return root;

@@ -41,7 +41,7 @@ public sealed class BlanketTests : IDisposable
 
 	Mesh Shown(Func<WearNTear, GameObject> which) => Look(which).GetComponent<MeshFilter>().sharedMesh;
 
-	Mesh Own => ZNetScene.instance.GetPrefab("piece_bed02").GetComponent<WearNTear>().m_new.GetComponent<MeshFilter>().sharedMesh;
+	static Mesh Own => Host.DragonBedMesh;
 
 	bool Out(int n) => m_piece.transform.Find("DoubleBed_blanket" + n)?.gameObject.activeSelf == true;
 

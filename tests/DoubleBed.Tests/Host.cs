@@ -34,6 +34,10 @@ sealed class Host : IDisposable
 		m_loader = null;
 	}
 
+	/// <summary>The dragon bed prefab's own mesh, shared by every bed placed from it.</summary>
+	public static Mesh DragonBedMesh =>
+		ZNetScene.instance.GetPrefab("piece_bed02").GetComponent<WearNTear>().m_new.GetComponent<MeshFilter>().sharedMesh;
+
 	public static GameObject Place(string prefab) => ZNetScene.instance.Place(prefab, new Vector3(3, 0, -2), Quaternion.Euler(0, 30, 0));
 
 	public void Frames(int count, float step = 1f / 30f)

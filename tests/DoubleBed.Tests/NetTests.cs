@@ -42,12 +42,14 @@ public sealed class NetTests : System.IDisposable
 		m_other.Invoke("DoubleBed_Version", package);
 	}
 
-	void SendPeerInfo()
+	static ZPackage PeerInfo()
 	{
 		var info = new ZPackage();
 		info.Write("Bjorn");
-		m_other.Invoke("PeerInfo", info);
+		return info;
 	}
+
+	void SendPeerInfo() => m_other.Invoke("PeerInfo", PeerInfo());
 
 	void Exchange()
 	{
@@ -109,9 +111,7 @@ public sealed class NetTests : System.IDisposable
 		Announce(DoubleBedPlugin.Version);
 		Exchange();
 		m_net.Disconnect(peer);
-		var info = new ZPackage();
-		info.Write("Bjorn");
-		m_net.RPC_PeerInfo(peer.m_rpc, info);
+		m_net.RPC_PeerInfo(peer.m_rpc, PeerInfo());
 		Assert.Contains("turned away", m_host.Log.ToString());
 	}
 }

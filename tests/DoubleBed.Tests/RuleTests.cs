@@ -111,13 +111,11 @@ public class RuleTests
 		Assert.Equal(0.45f - 0.3f, tucked.Sample(-0.04f, 0), 2);
 	}
 
-	static Mesh BedMesh() => ZNetScene.instance.GetPrefab("piece_bed02").GetComponent<WearNTear>().m_new.GetComponent<MeshFilter>().sharedMesh;
-
 	[Fact]
 	public void BedPartsFindOneFurASideAndCutTheirTriangles()
 	{
 		using var host = new Host();
-		Mesh mesh = BedMesh();
+		Mesh mesh = Host.DragonBedMesh;
 		int[] tris = mesh.triangles;
 		BedParts parts = BedParts.Read(mesh.vertices, tris, out string why);
 		Assert.Null(why);
@@ -139,11 +137,11 @@ public class RuleTests
 	{
 		using var host = new Host();
 		host.Load();
-		Mesh two = Object.Instantiate(BedMesh());
+		Mesh two = Object.Instantiate(Host.DragonBedMesh);
 		two.subMeshCount = 2;
 		Assert.Null(Blankets.ModelOf(two));
 		Assert.Null(Blankets.ModelOf(two));
-		Mesh bare = Object.Instantiate(BedMesh());
+		Mesh bare = Object.Instantiate(Host.DragonBedMesh);
 		bare.SetTriangles(bare.triangles.Take(48 * 3).ToArray(), 0);
 		Assert.Null(Blankets.ModelOf(bare));
 		string log = host.Log.ToString();
