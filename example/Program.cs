@@ -1,5 +1,5 @@
 // The start: the engine and game stand-ins come up, the loader stand-in loads the built plugin from
-// a plugins folder, a dragon bed and a one-person bed are placed, and a few frames run.
+// a plugins folder, two dragon beds and a one-person bed are placed, and a few frames run.
 using System;
 using System.IO;
 using System.Linq;
@@ -14,6 +14,7 @@ var loader = new Chainloader(Path.Combine(here, "plugins"), Path.Combine(here, "
 
 GameObject dragon = ZNetScene.instance.Place("piece_bed02", new Vector3(10, 0, 5), Quaternion.Euler(0, 90, 0));
 GameObject single = ZNetScene.instance.Place("bed", new Vector3(-4, 0, 0), Quaternion.identity);
+GameObject otherDragon = ZNetScene.instance.Place("piece_bed02", new Vector3(10, 0, 9), Quaternion.Euler(0, 90, 0));
 for (int i = 0; i < 5; i++) Engine.Frame();
 
 foreach (GameObject piece in new[] { dragon, single })
@@ -38,6 +39,8 @@ side2.Interact(bjornPlayer, false, false);
 side2.Interact(bjornPlayer, false, false);
 Engine.Frame();
 Console.WriteLine($"side 1 owned by {side1.GetOwnerName()}, side 2 owned by {side2.GetOwnerName()}");
+string Owner(Bed bed) => bed.GetOwner() == 0 ? "unclaimed" : "owned by " + bed.GetOwnerName();
+Console.WriteLine($"the second dragon bed: side 1 {Owner(otherDragon.GetComponent<Bed>())}, side 2 {Owner(otherDragon.transform.Find("DoubleBed_side2").GetComponent<Bed>())}");
 Console.WriteLine($"Bjorn in bed: {bjornPlayer.InBed()}, at {bjornPlayer.transform.position} (side 2's point {side2.m_spawnPoint.position})");
 Console.WriteLine($"hover text of side 2 for Bjorn:\n{side2.GetHoverText()}");
 Console.WriteLine($"hover text of side 1 for Bjorn:\n{side1.GetHoverText()}");

@@ -171,10 +171,7 @@ public sealed class GameObject : Object
 		var copy = new GameObject(this, null, map);
 		foreach (var (from, to) in map)
 			if (from is Component c)
-			{
 				c.CopyTo((Component)to, map);
-				if (to is MonoBehaviour mb) mb.m_awoken = false;
-			}
 		return copy;
 	}
 
@@ -206,13 +203,14 @@ public class Component : Object
 
 	public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
 
-	/// <summary>Copies the fields that subclasses declare, with references into the copied hierarchy
-	/// turned into references to their copies.</summary>
+	/// <summary>Copies the public fields that subclasses declare, as the engine copies serialized
+	/// ones, with references into the copied hierarchy turned into references to their copies; the
+	/// copy's private state stays as its own constructor made it.</summary>
 	internal virtual void CopyTo(Component copy, Dictionary<Object, Object> map)
 	{
 		for (Type t = GetType(); t != typeof(Component); t = t.BaseType)
 			foreach (var field in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-				| System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+				| System.Reflection.BindingFlags.DeclaredOnly))
 			{
 				object value = field.GetValue(this);
 				if (value is Object o && map.TryGetValue(o, out Object mapped)) value = mapped;

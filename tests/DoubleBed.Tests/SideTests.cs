@@ -52,8 +52,16 @@ public sealed class SideTests : System.IDisposable
 	[Fact]
 	public void TwoPlayersOwnOneSideEach()
 	{
+		// Beds placed later from the same prefabs keep their own owners.
+		GameObject otherDragon = Host.Place("piece_bed02");
+		Bed single = Host.Place("bed").GetComponent<Bed>(), otherSingle = Host.Place("bed").GetComponent<Bed>();
 		m_side1.Interact(As(m_astrid), false, false);
 		m_side2.Interact(As(m_bjorn), false, false);
+		single.Interact(m_bjornPlayer, false, false);
+		Assert.Equal(0, otherDragon.GetComponent<Bed>().GetOwner());
+		Assert.Equal(0, BedSides.SecondSide(otherDragon).GetOwner());
+		Assert.Equal(202, single.GetOwner());
+		Assert.Equal(0, otherSingle.GetOwner());
 		Assert.True(m_side2.IsMine());
 		Assert.False(m_side1.IsMine());
 		As(m_astrid);
