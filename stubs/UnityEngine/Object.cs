@@ -108,7 +108,7 @@ public sealed class GameObject : Object
 		map[original] = this;
 		foreach (Component c in original.m_components)
 		{
-			Component clone = c is Transform ? new Transform() : (Component)Activator.CreateInstance(c.GetType());
+			var clone = (Component)Activator.CreateInstance(c.GetType(), true);
 			clone.m_gameObject = this;
 			m_components.Add(clone);
 			map[c] = clone;
