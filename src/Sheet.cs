@@ -127,6 +127,7 @@ internal sealed class Sheet
     }
     if (use.Count < 3)
     {
+      use.Clear();
       for (int i = 0; i < n; i++)
       {
         use.Add(i);
